@@ -21,7 +21,7 @@ namespace TELVEVIO.TeamFoundation.Build.Tasks {
         public string BuildProjectFilePath { get; set; }
 
         /// <summary>
-        /// Any exception turns into a false result with nothing logged. Saving happens only at the
+        /// Any exception is logged as an error and turns into a false result. Saving happens only at the
         /// end, so a failure before that point leaves the definition on the server untouched.
         /// </summary>
         public override bool Execute() {
@@ -33,7 +33,8 @@ namespace TELVEVIO.TeamFoundation.Build.Tasks {
                 IdentifyAndUpdateWorkspaceTemplate(solectedContinuousTargetsFiles);
 
                 _sucessfullyExecuted = true;
-            } catch {
+            } catch (Exception exception) {
+                Log.LogErrorFromException(exception);
                 _sucessfullyExecuted = false;
             }
             return _sucessfullyExecuted;
@@ -52,10 +53,9 @@ namespace TELVEVIO.TeamFoundation.Build.Tasks {
                     
 
                     foreach (IWorkspaceMapping existingMapping in workspaceTemplate.Mappings) {
-                        // Server paths are compared with case-sensitive string equality, so two
-                        // paths differing only in letter case count as different items and both
-                        // end up in the template.
-                        if (existingMapping.ServerItem.Equals(mappingToProcess.ServerItem)) {
+                        // Server paths are compared ignoring letter case, as the server does, so two
+                        // paths differing only in letter case count as the same item.
+                        if (existingMapping.ServerItem.Equals(mappingToProcess.ServerItem, StringComparison.OrdinalIgnoreCase)) {
                             // If cloacking status changed
                             if (existingMapping.MappingType == WorkspaceMappingType.Cloak && mappingToProcess.MappingType == WorkspaceMappingType.Map) {
                                 workspaceTemplate.RemoveMapping(existingMapping);

@@ -1,12 +1,26 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
+using Microsoft.Build.Framework;
 using TELVEVIO.TeamFoundation.Build.Tasks;
 using Xunit;
 
+// The build engine that MSBuild hands the task: it keeps the errors logged.
+public class ErrorRecordingEngine : DispatchProxy {
+    public readonly List<string> Errors = new List<string>();
+
+    protected override object Invoke(MethodInfo method, object[] args) {
+        if (args.FirstOrDefault() is BuildErrorEventArgs error) Errors.Add(error.Message);
+        return method.ReturnType == typeof(int) ? 0 : null;
+    }
+}
+
 public class WorkspaceTemplateManagerTests : IDisposable {
     private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
+    private readonly IBuildEngine _engine = DispatchProxy.Create<IBuildEngine, ErrorRecordingEngine>();
 
     public void Dispose() => Directory.Delete(_folder, true);
 
@@ -23,7 +37,7 @@ public class WorkspaceTemplateManagerTests : IDisposable {
         File.WriteAllText(server, "<Server><Item Path=\"$/P/A/A.targets\" /><Item Path=\"$/P/B/B.targets\" />" + string.Concat(definitions) + "</Server>");
         File.WriteAllText(project, $"<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">{imports}</Project>");
         return new WorkspaceTemplateManager {
-            TeamFoundationServerUrl = server, TeamProject = "P", BuildDefinitionName = definitionName, BuildProjectFilePath = project
+            TeamFoundationServerUrl = server, TeamProject = "P", BuildDefinitionName = definitionName, BuildProjectFilePath = project, BuildEngine = _engine
         }.Execute();
     }
 
@@ -45,7 +59,7 @@ public class WorkspaceTemplateManagerTests : IDisposable {
         Assert.True(Execute("<Import Project=\"A.targets\" />", "T",
             Definition("T", "$/P/Cloak||Cloak", "$/P/Moved|old|Map", "$/P/NoLocal||Map", "$/P/Kept|k|Map", "$/P/Case|c|Map"),
             Definition("A", "$/P/Cloak|c|Map", "$/P/Moved|new|Map", "$/P/NoLocal|n|Map", "$/P/Kept||Map", "$/P/CASE|c|Map")));
-        Assert.Equal(new[] { "$/P/NoLocal||Map", "$/P/Kept|k|Map", "$/P/Case|c|Map", "$/P/Cloak|c|Map", "$/P/Moved|new|Map", "$/P/CASE|c|Map" },
+        Assert.Equal(new[] { "$/P/NoLocal||Map", "$/P/Kept|k|Map", "$/P/Case|c|Map", "$/P/Cloak|c|Map", "$/P/Moved|new|Map" },
             SavedMappingsOfT());
     }
 
@@ -62,5 +76,6 @@ public class WorkspaceTemplateManagerTests : IDisposable {
     public void FailsAndLeavesTheServerFileUnchanged(string imports, string definitionName) {
         Assert.False(Execute(imports, definitionName, Definition("T", "$/P/T|t|Map"), Definition("A", "$/P/A|a|Map")));
         Assert.Equal(new[] { "$/P/T|t|Map" }, SavedMappingsOfT());
+        Assert.Single(((ErrorRecordingEngine)_engine).Errors);
     }
 }
