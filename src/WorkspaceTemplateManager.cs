@@ -28,9 +28,9 @@ namespace TELVEVIO.TeamFoundation.Build.Tasks {
             try {
                 List<string> allContinuousTargetsFiles = GetAllContinuousTargetsFiles();
 
-                List<IBuildDefinition> solectedContinuousTargetsFiles = RetriveBuildDefinitions(allContinuousTargetsFiles);
+                List<IBuildDefinition> selectedContinuousBuildDefinitions = RetriveBuildDefinitions(allContinuousTargetsFiles);
 
-                IdentifyAndUpdateWorkspaceTemplate(solectedContinuousTargetsFiles);
+                IdentifyAndUpdateWorkspaceTemplate(selectedContinuousBuildDefinitions);
 
                 _sucessfullyExecuted = true;
             } catch (Exception exception) {
