@@ -73,8 +73,8 @@ namespace TELVEVIO.TeamFoundation.Build.Tasks {
                         }
                     }
                     // A fresh mapping is added when the server item is new, when a cloak is
-                    // turning into a map, or when both local folders are set and differ. A map
-                    // meeting an existing cloak, or an empty local folder on either side, leaves
+                    // turning into a map, or when both local folders are set and differ. A cloak
+                    // meeting an existing map, or an empty local folder on either side, leaves
                     // the existing entry unchanged.
                     if (adding) workspaceTemplate.AddMapping(mappingToProcess.ServerItem, mappingToProcess.LocalItem, mappingToProcess.MappingType, mappingToProcess.Depth);
                 }
